@@ -181,6 +181,7 @@ namespace BelmeZa
         {
             mTypes = new List<Type>();
             mFlags = SnapshotFlags.None;
+            _ClassDetails = new List<ClassDetails>();
         }
         #endregion
 
@@ -357,6 +358,9 @@ namespace BelmeZa
             aLhs._ClassDetails.Sort();
             aRhs._ClassDetails.Sort();
             vRetVal._ClassDetails = new List<ClassDetails>(aLhs.Types.Count);
+            if (!vRetVal.Flags.HasAllFlags(SnapshotFlags.ShowInstances))
+                // No instances were recorded, so none can differ.
+                return vRetVal;
 
             // We use the fact that both lists are sorted equally against each other.
             // The enumerators are used to only enumerate when it's interesting,

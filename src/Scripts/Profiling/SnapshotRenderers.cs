@@ -50,6 +50,9 @@ namespace BelmeZa
 
                 aWriter.WriteLine();
 
+                if (!vSnapshot.Flags.HasAllFlags(SnapshotFlags.ShowInstances))
+                    return;
+
                 aWriter.WriteLine("SUPERCLASS{0}TYPE{0}NAME{0}INSTANCE ID{0}MEMORY", SEPARATOR);
                 foreach (ClassDetails vDetails in vSnapshot.ClassDetails)
                 {
@@ -71,6 +74,9 @@ namespace BelmeZa
                 }
 
                 aWriter.WriteLine();
+
+                if (!vSnapshot.Flags.HasAllFlags(SnapshotFlags.ShowInstances))
+                    return;
 
                 aWriter.WriteLine("SUPERCLASS{0}TYPE{0}NAME{0}INSTANCE ID", SEPARATOR);
                 foreach (ClassDetails vDetails in vSnapshot.ClassDetails)
