@@ -39,6 +39,10 @@ namespace BelmeZa.Tests
         public class Castle : UnityEngine.Object
         {
         }
+
+        public class Dragon : UnityEngine.Object
+        {
+        }
         #endregion
 
         #region Memory snapshot
@@ -49,6 +53,7 @@ namespace BelmeZa.Tests
             var vKnight = new Knight {name = "Lancelot", runtimeMemorySize = 100};
             new Knight {name = "Galahad", runtimeMemorySize = 200};
             new Horse {name = "Bucephalus", runtimeMemorySize = 50};
+            new Dragon {name = "Smaug", runtimeMemorySize = Int32.MaxValue};
             var vTypes = new List<Type> {typeof(Knight), typeof(Horse)};
 
             MemorySnapshot vLazy = MemoryMonitor.GetMemorySnapshot(vTypes, SnapshotFlags.ShowInstances, InitType.Lazy);
@@ -57,7 +62,7 @@ namespace BelmeZa.Tests
             Assert.True(vSnapshot.Initialized);
             Assert.Equal(new[] {2, 1}, new[] {vSnapshot.ClassDetails[0].Count, vSnapshot.ClassDetails[1].Count});
             Assert.Equal(new Int32?[] {300, 50}, new[] {vSnapshot.ClassDetails[0].Memory, vSnapshot.ClassDetails[1].Memory});
-            Assert.True(vSnapshot.MonoUsedSize > 0 && vSnapshot.TotalAllocatedMemory > 0 && vSnapshot.TotalReservedMemory > 0);
+            Assert.True(vSnapshot.MonoUsedSize > 0 && vSnapshot.TotalAllocatedMemory > Int32.MaxValue && vSnapshot.TotalReservedMemory > 0);
             String vText = vSnapshot.ToString();
             Assert.StartsWith("MEMORY SNAPSHOT (FullyDetailed)", vText);
             Assert.Contains(String.Format("    {0}: Lancelot, 0x{1:X8}, 100 bytes", typeof(Knight), vKnight.GetInstanceID()), vText);
@@ -111,6 +116,10 @@ namespace BelmeZa.Tests
             MemorySnapshot vDiff = vAfter - vBefore;
 
             Assert.Empty(vDiff.ClassDetails);
+            ClassDetails vShields = vAfter.ClassDetails[0] - vBefore.ClassDetails[0];
+            Assert.Equal(typeof(Shield), vShields.Type);
+            Assert.Null(vShields.Instances);
+            Assert.Null(new ClassDetails(vAfter.ClassDetails[0]).Instances);
             Assert.Equal(vAfter.TotalReservedMemory - vBefore.TotalReservedMemory, vDiff.TotalReservedMemory);
         }
         #endregion

@@ -68,7 +68,7 @@ namespace BelmeZa
         /// http://docs.unity3d.com/Documentation/ScriptReference/Profiler.GetMonoUsedSize.html
         /// for more info
         /// </summary>
-        public Nullable<Int32> MonoUsedSize
+        public Nullable<Int64> MonoUsedSize
         {
             get
             {
@@ -88,7 +88,7 @@ namespace BelmeZa
         /// http://docs.unity3d.com/Documentation/ScriptReference/Profiler.GetMonoHeapSize.html
         /// for more info
         /// </summary>
-        public Nullable<Int32> MonoHeapSize
+        public Nullable<Int64> MonoHeapSize
         {
             get
             {
@@ -107,7 +107,7 @@ namespace BelmeZa
         /// http://docs.unity3d.com/Documentation/ScriptReference/Profiler.GetTotalReservedMemory.html
         /// for more info
         /// </summary>
-        public Nullable<Int32> TotalReservedMemory
+        public Nullable<Int64> TotalReservedMemory
         {
             get
             {
@@ -126,7 +126,7 @@ namespace BelmeZa
         /// http://docs.unity3d.com/Documentation/ScriptReference/Profiler.GetTotalAllocatedMemory.html
         /// for more info
         /// </summary>
-        public Nullable<Int32> TotalAllocatedMemory
+        public Nullable<Int64> TotalAllocatedMemory
         {
             get
             {
@@ -283,10 +283,10 @@ namespace BelmeZa
                 // Next, do global info.
                 if (mFlags.HasAllFlags(SnapshotFlags.ShowTotalMemoryUsage))
                 {
-                    mMonoUsedSize = Convert.ToInt32(Profiler.GetMonoUsedSize());
-                    mMonoHeapSize = Convert.ToInt32(Profiler.GetMonoHeapSize());
-                    mTotalAllocatedMemory = Convert.ToInt32(Profiler.GetTotalAllocatedMemory());
-                    mTotalReservedMemory = Convert.ToInt32(Profiler.GetTotalReservedMemory());
+                    mMonoUsedSize = Convert.ToInt64(Profiler.GetMonoUsedSize());
+                    mMonoHeapSize = Convert.ToInt64(Profiler.GetMonoHeapSize());
+                    mTotalAllocatedMemory = Convert.ToInt64(Profiler.GetTotalAllocatedMemory());
+                    mTotalReservedMemory = Convert.ToInt64(Profiler.GetTotalReservedMemory());
                 }
 
                 mInitialized = true;
@@ -460,11 +460,11 @@ namespace BelmeZa
         private List<ClassDetails> mRwClassDetailsList;
         private ReadOnlyCollection<ClassDetails> mRoClassDetailsList;
 
-        private Int32? mMonoUsedSize;
-        private Int32? mMonoHeapSize;
+        private Int64? mMonoUsedSize;
+        private Int64? mMonoHeapSize;
 
-        private Int32? mTotalAllocatedMemory;
-        private Int32? mTotalReservedMemory;
+        private Int64? mTotalAllocatedMemory;
+        private Int64? mTotalReservedMemory;
 
         // Using an own type declaration so the logger name
         // doesn't contain the name of the compiler generated

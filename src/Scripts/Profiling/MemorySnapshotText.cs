@@ -72,6 +72,9 @@ namespace BelmeZa
             Type = vOriginal.Type;
             Memory = vOriginal.Memory;
             mCount = vOriginal.Count;
+            if (vOriginal._Instances == null)
+                return;
+
             _Instances = new List<ObjectDetails>(vOriginal._Instances.Count);
             foreach (ObjectDetails vInstance in vOriginal._Instances)
             {
@@ -155,6 +158,10 @@ namespace BelmeZa
             if (aLhs.Type == aRhs.Type)
             {
                 vRetVal.Type = aLhs.Type;
+                if (aLhs._Instances == null || aRhs._Instances == null)
+                    // No instances were recorded, so none can differ.
+                    return vRetVal;
+
                 vRetVal.Memory = 0;
                 vRetVal._Instances = new List<ObjectDetails>(aLhs.Count);
 

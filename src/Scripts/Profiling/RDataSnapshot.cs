@@ -154,6 +154,7 @@ namespace BelmeZa
                                                            ? vRDatas.Count
                                                            : 0);
                 mTotalRDataMemory = 0;
+                mRefCountTotal = 0;
 
                 foreach (KeyValuePair<RData, RDataDictionary.InstanceCount> vKvp in vRDatas)
                 {
@@ -203,8 +204,6 @@ namespace BelmeZa
 
                 LogLog.Error(mDeclaringType, "Exception in Initialize()", ex);
             }
-
-            mInitialized = true;
         }
 
         /// <summary>
