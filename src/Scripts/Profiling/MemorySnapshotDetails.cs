@@ -67,16 +67,16 @@ namespace BelmeZa
         /// <summary>
         /// Copy constructor.
         /// </summary>
-        public ClassDetails(ClassDetails vOriginal)
+        public ClassDetails(ClassDetails aOriginal)
         {
-            Type = vOriginal.Type;
-            Memory = vOriginal.Memory;
-            mCount = vOriginal.Count;
-            if (vOriginal._Instances == null)
+            Type = aOriginal.Type;
+            Memory = aOriginal.Memory;
+            mCount = aOriginal.Count;
+            if (aOriginal._Instances == null)
                 return;
 
-            _Instances = new List<ObjectDetails>(vOriginal._Instances.Count);
-            foreach (ObjectDetails vInstance in vOriginal._Instances)
+            _Instances = new List<ObjectDetails>(aOriginal._Instances.Count);
+            foreach (ObjectDetails vInstance in aOriginal._Instances)
             {
                 _Instances.Add(new ObjectDetails(vInstance));
             }
