@@ -118,10 +118,7 @@ namespace BelmeZa
 
             if (vSnapshot.Flags.HasAllFlags(SnapshotFlags.ShowTotalMemoryUsage))
             {
-                if (vSnapshot.Flags.HasAllFlags(SnapshotFlags.ShowTotalMemoryUsage))
-                {
-                    aWriter.WriteLine("Total RData Memory{0}{1:N0}", SEPARATOR, vSnapshot.TotalRDataMemory ?? 0);
-                }
+                aWriter.WriteLine("Total RData Memory{0}{1:N0}", SEPARATOR, vSnapshot.TotalRDataMemory ?? 0);
 
                 aWriter.WriteLine();
             }
