@@ -183,9 +183,6 @@ namespace BelmeZa
             mFlags = SnapshotFlags.None;
             _ClassDetails = new List<ClassDetails>();
         }
-        #endregion
-
-        #region Constructors
 
         /// <summary>
         /// Default constructor that should be used by user code.

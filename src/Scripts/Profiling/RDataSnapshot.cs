@@ -118,9 +118,6 @@ namespace BelmeZa
         private RDataSnapshot()
         {
         }
-        #endregion
-
-        #region Constructors
 
         /// <summary>
         /// Default constructor that should be used by user code.
