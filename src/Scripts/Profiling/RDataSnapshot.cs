@@ -164,7 +164,7 @@ namespace BelmeZa
                                          ? (vInstance.Instance != null
                                                 ? Profiler.GetRuntimeMemorySize(vInstance.Instance)
                                                 : 0)
-                                         : (Int32?)null;
+                                         : null;
 
                     mRefCountTotal += vCount;
 
